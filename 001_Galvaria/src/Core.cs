@@ -97,13 +97,13 @@ namespace Galvaria
             };
 
         // Text button with optional leading icon.
-        public static Button Button(string text, string style = "Btn", string icon = null, Action click = null)
+        public static Button Button(string text, string style = "Btn", string iconName = null, Action act = null)
         {
             var b = new Button { Content = text, Style = Style(style) };
-            if (icon != null) SetIcon(b, Geo(icon));
+            if (iconName != null) SetIcon(b, Geo(iconName));
             // The handler ignores sender and event args, and each call adds a new handler to the
             // new button.
-            if (click != null) b.Click += (s, e) => click();
+            if (act != null) b.Click += (s, e) => act();
             return b;
         }
 

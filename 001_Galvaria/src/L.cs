@@ -34,6 +34,9 @@ namespace Galvaria
         /// </summary>
         public static bool Has(string key) => D.ContainsKey(key);
 
+        /// <summary>Hozirgi tildagi matn; katalogda yo'q kalit o'zi qaytadi.</summary>
+        public static string T(string key) => D.TryGetValue(key, out var t) ? t[Uz ? 1 : 0] : key;
+
         /// <summary>Hozirgi tildagi matn; kerak bo'lsa argumentlarni qo'yadi.</summary>
         public static string F(string key, params object[] args)
         {

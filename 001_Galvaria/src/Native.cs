@@ -112,6 +112,10 @@ namespace Galvaria
 
         static ITaskbarList3 taskbar;
 
+        /// <summary>The shell's TaskbarList coclass; Native.SetBadge casts it to ITaskbarList3.</summary>
+        [ComImport, Guid("56FDF344-FD6D-11d0-958A-006097C9A090")]
+        class TaskbarInstance { }
+
         /// <summary>
         /// COM calls these methods by slot position, so they must keep exactly this order,
         /// including the unused ones inherited from the earlier taskbar interfaces, or

@@ -312,15 +312,6 @@ namespace Galvaria
             return box;
         }
 
-        /// “12 500”. Spaces by hand, since WPF has no thousands mask.
-        static string Grouped(string digits)
-        {
-            // Inserts a space every three digits counting from the right. For example, "1234567"
-            // becomes "1234 567" at i=4 and then "1 234 567" at i=1.
-            for (int i = digits.Length - 3; i > 0; i -= 3) digits = digits.Insert(i, " ");
-            return digits;
-        }
-
         /// Price box: only digits, spaces every three, never more than the given number of digits
         /// (anything beyond 999 999 999 KZT is a typo, not an offer).
         static TextBox Money(int digits, string tag)
@@ -349,7 +340,7 @@ namespace Galvaria
                 var onlyDigits = Regex.Replace(text, @"\D", "");
                 // Pasted input longer than the limit keeps its first digits and drops the rest.
                 if (onlyDigits.Length > digits) onlyDigits = onlyDigits.Substring(0, digits);
-                var grouped = Grouped(onlyDigits);
+                var grouped = Fmt.Grouped(onlyDigits);
                 // Text that is already grouped returns here, which also stops the recursion from
                 // the Text assignment below.
                 if (grouped == text) return;
@@ -739,7 +730,7 @@ namespace Galvaria
         {
             var line = new StackPanel();
             var days = new WrapPanel();
-            var names = L.DaysShort, full = L.DaysLong;
+            string[] names = L.DaysShort, full = L.DaysLong;
             for (int i = 0; i < 7; i++)
             {
                 int idx = i;

@@ -316,7 +316,7 @@ namespace Galvaria
             return Section(L.T("s.app"), null,
                 Row(L.T("s.autostart"), null, Switch(L.T("s.autostart"), Store.Autostart, v => Store.Autostart = v), first: true),
                 Row(L.T("s.tray"), L.T("s.trayHint"), Switch(L.T("s.tray"), S.CloseToTray, v => Change(s => s.CloseToTray = v))),
-                Row("F11 — vesь экран", null, Switch("F11 — vesь экран", MainWindow.Instance.IsFullscreen,
+                Row(L.T("s.fullscreen"), L.T("s.fullscreenHint"), Switch(L.T("s.fullscreen"), MainWindow.Instance.IsFullscreen,
                     v => MainWindow.Instance.SetFullscreen(v))),
                 Row(L.T("s.lang"), null, lang));
         }
