@@ -1,0 +1,2 @@
+// Store, Api and Hub keep static state, so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
