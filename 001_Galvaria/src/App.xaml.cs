@@ -6,7 +6,8 @@
  * reacts to focus and validity. ConnectView puts an address field into the card, normalizes and
  * stores what staff type through Store, and hands off to MainWindow.Instance.Boot. After a failed
  * attempt it counts down ten seconds and calls Boot again, unless the address is edited or the
- * screen unloads.
+ * screen unloads. App is the start: it loads the settings, lets one copy run per user session
+ * (a second launch brings the first window forward and ends), then shows MainWindow and boots it.
  */
 using System;
 using System.Collections.Generic;
@@ -612,6 +613,34 @@ namespace Galvaria
             // and Boot runs either way.
             if (s.ServerUrl != stored) { s.ServerUrl = stored; Store.Token = ""; s.VenueId = ""; Store.Save(); }
             MainWindow.Instance.Boot();
+        }
+    }
+
+    /// <summary>The start. App.xaml holds the resources; everything else is set here.</summary>
+    public partial class App : Application
+    {
+        /// <summary>
+        /// Held for the whole run. Named in the session's Local namespace, and per test run like
+        /// Native's messages, so a test instance can run next to a real one.
+        /// </summary>
+        static System.Threading.Mutex single;
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            Store.Load();
+            single = new System.Threading.Mutex(true, "Local\\Galvaria" + (Store.TestRun ? ".Test" : ""), out bool first);
+            if (!first)
+            {
+                Native.PostMessage((IntPtr)Native.HWND_BROADCAST, Native.WM_SHOWME, IntPtr.Zero, IntPtr.Zero);
+                Shutdown();
+                return;
+            }
+            // Closing to the tray only hides the window, so the app ends with its real close.
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
+            var window = new MainWindow();
+            window.Show();
+            window.Boot();
         }
     }
 }
