@@ -13,7 +13,7 @@ using System.Runtime.InteropServices;
 namespace Galvaria
 {
     /// <summary>Cross-process window messaging: second launch pokes the first window.</summary>
-    static partial class Native
+    public static partial class Native
     {
         [DllImport("user32", CharSet = CharSet.Unicode)]
         static extern int RegisterWindowMessage(string message);
