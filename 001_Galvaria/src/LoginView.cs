@@ -119,16 +119,19 @@ namespace Galvaria
             AuthLayout.Busy(go, true, L.T("login.go"));
             try
             {
-                // The chosen branch goes with the sign-in, so the user it returns has that venue.
-                Api.VenueId = Store.Current.VenueId;
+                // The saved branch may be another user's, so the sign-in goes without one and the
+                // user's own venue becomes the chosen one.
+                Api.VenueId = "";
                 var o = J.Obj(await Api.Post("/api/auth/login",
                     new Dictionary<string, object> { ["phone"] = ph, ["password"] = pw }));
                 var token = o.Str("token");
+                var user = User.From(o.Get("user"));
                 Api.Token = token;
+                Api.VenueId = Store.Current.VenueId = user.Venue?.Id ?? "";
                 // Without Remember the token stays for this run only.
                 Store.Token = Store.Current.Remember ? token : "";
                 Store.Save();
-                MainWindow.Instance.SignedIn(User.From(o.Get("user")));
+                MainWindow.Instance.SignedIn(user);
             }
             catch (Exception e)
             {
