@@ -47,7 +47,7 @@ namespace Galvaria.Setup
         public static readonly string InstallDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Galvaria");
 
-        /// <summary>The Store type comes from the Galvaria.exe beside the setup, so this is the payload's version.</summary>
+        /// <summary>Built together with the desk app, so this is the payload's version.</summary>
         public static string Version { get { return Store.Version; } }
 
         static string SetupPath { get { return typeof(Installer).Assembly.Location; } }
@@ -92,7 +92,7 @@ namespace Galvaria.Setup
                 var files = Directory.GetFiles(from, "*", SearchOption.AllDirectories);
                 for (int i = 0; i < files.Length; i++)
                 {
-                    string to = Path.Combine(InstallDir, files[i].Substring(from.Length + 1));
+                    string to = Path.Combine(InstallDir, files[i].Substring(from.TrimEnd('\\').Length + 1));
                     if (!inPlace)
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(to));
@@ -122,6 +122,8 @@ namespace Galvaria.Setup
                         "\"" + Path.Combine(InstallDir, Path.GetFileName(SetupPath)) + "\" /uninstall");
                 }
                 // The desk app opens in the language the setup was run in.
+                // Read again: the desk app saved its own settings as it quit.
+                Store.Load();
                 Store.Current.Lang = options.Lang;
                 Store.Save();
             });

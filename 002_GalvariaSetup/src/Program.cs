@@ -44,6 +44,8 @@ namespace Galvaria.Setup
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,
+                    // Not the install folder, which a process sitting in could not be removed.
+                    WorkingDirectory = Path.GetTempPath(),
                 });
             }
         }
