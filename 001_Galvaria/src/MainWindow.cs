@@ -199,6 +199,8 @@ namespace Galvaria
         void ShowMe()
         {
             Show();
+            // Hidden to the tray, the window lost its taskbar button and the badge on it.
+            OnOrders();
             if (WindowState == WindowState.Minimized) WindowState = shown;
             Activate();
             Native.SetForegroundWindow(Handle);
