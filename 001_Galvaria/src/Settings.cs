@@ -47,8 +47,8 @@ namespace Galvaria
     public static class Store
     {
         public const string Version = "1.4.0";
-        const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
-        const string RunName = "Galvaria";
+        public const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
+        public const string RunName = "Galvaria";
 
         /// <summary>
         /// Raises the serializer's length limit to 64 MB for settings and for any JSON passed

@@ -39,9 +39,6 @@ namespace Galvaria.Setup
 
     public static class Installer
     {
-        // Store keeps these two private; Store.Autostart reads the same value.
-        const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
-        const string RunName = "Galvaria";
         const string UninstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Galvaria";
 
         public static readonly string InstallDir = Path.Combine(
@@ -108,10 +105,10 @@ namespace Galvaria.Setup
                 Shortcut(MenuLink);
 
                 Report(progress, 0.93, "finish");
-                using (var run = Registry.CurrentUser.CreateSubKey(RunKey))
+                using (var run = Registry.CurrentUser.CreateSubKey(Store.RunKey))
                 {
-                    if (options.Autostart) run.SetValue(RunName, "\"" + AppPath + "\"");
-                    else run.DeleteValue(RunName, false);
+                    if (options.Autostart) run.SetValue(Store.RunName, "\"" + AppPath + "\"");
+                    else run.DeleteValue(Store.RunName, false);
                 }
                 using (var entry = Registry.CurrentUser.CreateSubKey(UninstallKey))
                 {
