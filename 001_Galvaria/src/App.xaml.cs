@@ -632,6 +632,8 @@ namespace Galvaria
             single = new System.Threading.Mutex(true, "Local\\Galvaria" + (Store.TestRun ? ".Test" : ""), out bool first);
             if (!first)
             {
+                // This copy was just started by the user and may hand its foreground right on.
+                Native.AllowSetForegroundWindow(Native.ASFW_ANY);
                 Native.PostMessage((IntPtr)Native.HWND_BROADCAST, Native.WM_SHOWME, IntPtr.Zero, IntPtr.Zero);
                 Shutdown();
                 return;

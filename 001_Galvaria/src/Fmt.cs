@@ -23,15 +23,21 @@ namespace Galvaria
 
         /// <summary>
         /// The day is named after the window's start: "Сегодня 18:00–20:00", "Завтра 09:00–10:00",
-        /// else the date, "21.12 18:00–20:00".
+        /// else the date, "21.12 18:00–20:00". An end on another day names its day too:
+        /// "Сегодня 10:00 – Завтра 10:00".
         /// </summary>
         public static string Window(DateTime from, DateTime to)
         {
-            var day = Local(from).Date;
-            var name = day == NowLocal.Date ? L.T("form.today")
+            if (Local(from).Date != Local(to).Date) return Day(from) + " " + Hm(from) + " – " + Day(to) + " " + Hm(to);
+            return Day(from) + " " + Hm(from) + "–" + Hm(to);
+        }
+
+        static string Day(DateTime utc)
+        {
+            var day = Local(utc).Date;
+            return day == NowLocal.Date ? L.T("form.today")
                 : day == NowLocal.Date.AddDays(1) ? L.T("form.tomorrow")
                 : day.ToString("dd.MM", CultureInfo.InvariantCulture);
-            return name + " " + Hm(from) + "–" + Hm(to);
         }
 
         /// <summary>

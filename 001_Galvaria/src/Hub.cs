@@ -85,6 +85,8 @@ namespace Galvaria
             Loaded = false;
             Error = null;
             SetOnline(true);
+            // The badge and the tray text drop the old session's count.
+            OrdersChanged?.Invoke();
         }
 
         public static void SetUser(User user) { User = user; UserChanged?.Invoke(); }
@@ -96,16 +98,20 @@ namespace Galvaria
         public static void MarkSeen(string code) { if (Fresh.Remove(code)) OrdersChanged?.Invoke(); }
 
         private static bool reloading, reloadAgain;
+        private static Task pass = Task.CompletedTask;
         /// <summary>
-        /// Only one pass runs at a time. A call during a pass just sets reloadAgain, so a burst of
-        /// calls leads to at most one extra fetch after the current pass. If cts changed during the
+        /// Only one pass runs at a time. A call during a pass sets reloadAgain and waits for that
+        /// pass, so a burst of calls leads to at most one extra fetch after the current pass, and
+        /// each caller resumes once a fetch made after its call is in. If cts changed during the
         /// await, the results belong to an old session and are dropped.
         /// </summary>
         public static async Task Reload()
         {
             if (User == null) return;
-            if (reloading) { reloadAgain = true; return; }
+            if (reloading) { reloadAgain = true; await pass; return; }
             reloading = true;
+            var done = new TaskCompletionSource<bool>();
+            pass = done.Task;
             var session = cts;
             try
             {
@@ -135,7 +141,7 @@ namespace Galvaria
                     foreach (var visit in added) Announce(visit);
                 } while (reloadAgain);
             }
-            finally { reloading = false; }
+            finally { reloading = false; done.SetResult(true); }
         }
 
         private static void Announce(Visit visit)

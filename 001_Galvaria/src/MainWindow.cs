@@ -182,7 +182,7 @@ namespace Galvaria
             Native.StopFlash(Handle);
         }
 
-        // A second launch asks for the window; the setup asks the app to quit.
+        // A second launch asks for the window; the setup asks the app to quit; the shell tells of a new taskbar button.
         protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
@@ -193,14 +193,14 @@ namespace Galvaria
         {
             if (msg == Native.WM_SHOWME) { Dispatcher.BeginInvoke(new Action(ShowMe)); handled = true; }
             else if (msg == Native.WM_QUITME) { Dispatcher.BeginInvoke(new Action(Quit)); handled = true; }
+            // A window back from the tray gets a new taskbar button, and the badge goes on it once it exists.
+            else if (msg == Native.WM_TASKBARBUTTONCREATED) OnOrders();
             return IntPtr.Zero;
         }
 
         void ShowMe()
         {
             Show();
-            // Hidden to the tray, the window lost its taskbar button and the badge on it.
-            OnOrders();
             if (WindowState == WindowState.Minimized) WindowState = shown;
             Activate();
             Native.SetForegroundWindow(Handle);

@@ -22,6 +22,8 @@ namespace Galvaria
         static readonly string Scope = Store.TestRun ? ".Test" : "";
         public static readonly int WM_SHOWME = RegisterWindowMessage("Galvaria.ShowWindow" + Scope);
         public static readonly int WM_QUITME = RegisterWindowMessage("Galvaria.Quit" + Scope);
+        /// <summary>The shell's own message: the taskbar button exists, and the badge may go on it.</summary>
+        public static readonly int WM_TASKBARBUTTONCREATED = RegisterWindowMessage("TaskbarButtonCreated");
         /// <summary>
         /// Posting to this handle delivers the message to every top-level window, so a second
         /// launch can reach the first without knowing its handle.
@@ -33,6 +35,11 @@ namespace Galvaria
 
         [DllImport("user32")]
         public static extern bool SetForegroundWindow(IntPtr hwnd);
+
+        /// <summary>Lets any process take the foreground; ASFW_ANY is -1.</summary>
+        [DllImport("user32")]
+        public static extern bool AllowSetForegroundWindow(int processId);
+        public const int ASFW_ANY = -1;
 
         // Taskbar attention until the user notices
         [StructLayout(LayoutKind.Sequential)]

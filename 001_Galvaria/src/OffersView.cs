@@ -194,13 +194,26 @@ namespace Galvaria
 
             if (actions)
             {
-                var repeat = Ui.Button(L.T("offers.toSchedule"), "BtnGhost", null,
-                                       () => shell.Show(OfferFormView.Schedule(shell, null, o.Id)));
-                repeat.ToolTip = L.T("offers.toScheduleHint");
-                AddActions(grid,
-                    Ui.Button(L.T("offers.edit"), "Btn", null, () => shell.Show(new OfferFormView(shell, o.Id))),
-                    repeat,
-                    Ui.Button(L.T("offers.close"), "BtnDanger", null, () => CloseOffer(o)));
+                // The form edits bags and items and schedules bags alone; a promo or an event is
+                // changed on the website, so its row says so instead of offering Edit.
+                var acts = new List<FrameworkElement>();
+                if (o.IsBag || o.Kind == "item")
+                    acts.Add(Ui.Button(L.T("offers.edit"), "Btn", null, () => shell.Show(new OfferFormView(shell, o.Id))));
+                else
+                {
+                    var site = Ui.Text(L.T("offers.editOnSite"), "Sub");
+                    site.VerticalAlignment = VerticalAlignment.Center;
+                    acts.Add(site);
+                }
+                if (o.IsBag)
+                {
+                    var repeat = Ui.Button(L.T("offers.toSchedule"), "BtnGhost", null,
+                                           () => shell.Show(OfferFormView.Schedule(shell, null, o.Id)));
+                    repeat.ToolTip = L.T("offers.toScheduleHint");
+                    acts.Add(repeat);
+                }
+                acts.Add(Ui.Button(L.T("offers.close"), "BtnDanger", null, () => CloseOffer(o)));
+                AddActions(grid, acts.ToArray());
             }
             return Card(grid, new Thickness(14, 12, 14, 12));
         }

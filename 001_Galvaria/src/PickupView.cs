@@ -823,7 +823,8 @@ namespace Galvaria
             Ui.SetHover(button, Ui.Brush(selected ? "Surface" : "Bg"));
             // The row is announced by its code alone, since its content is a whole grid.
             AutomationProperties.SetName(button, v.Code);
-            button.Click += (s, e) => Select(v);
+            // An icon's Click bubbles up to the row: only the row's own click selects.
+            button.Click += (s, e) => { if (e.OriginalSource == button) Select(v); };
             return button;
         }
 

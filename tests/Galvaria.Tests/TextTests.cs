@@ -91,6 +91,8 @@ namespace Galvaria.Tests
             Assert.Equal("Завтра 18:00–19:30", Fmt.Window(from.AddDays(1), from.AddDays(1).AddMinutes(90)));
             var later = from.AddDays(3);
             Assert.Equal(Fmt.Local(later).ToString("dd.MM") + " 18:00–20:00", Fmt.Window(later, later.AddHours(2)));
+            var ten = from.AddHours(-8);
+            Assert.Equal("Сегодня 10:00 – Завтра 10:00", Fmt.Window(ten, ten.AddDays(1)));
             Uz();
             Assert.Equal("Bugun 18:00–20:00", Fmt.Window(from, from.AddHours(2)));
         }
