@@ -1,7 +1,7 @@
 /*
  * Installs the desk app for the current Windows user, with no admin rights: the payload is the
- * folder the setup itself runs from, the desk app's build beside it, and all of it, the setup
- * included, is copied into the user's local programs folder, where the setup stays as the
+ * folder the setup itself runs from, the desk app's build beside it, and its own files, the setup
+ * included, are copied into the user's local programs folder, where the setup stays as the
  * uninstaller. Install and Uninstall run on a worker thread and report a share of the work and the
  * step's name; the window's labels read the same thresholds. Whatever goes wrong leaves as a
  * SetupException, whose Kind chooses the window's error text. The Run value is the one
@@ -69,7 +69,20 @@ namespace Galvaria.Setup
 
         public static bool IsInstalled { get { return InstalledVersion != null; } }
         public static bool HasDesktopIcon { get { return File.Exists(DesktopLink); } }
-        public static bool AutostartOn { get { return Store.Autostart; } }
+        /// <summary>
+        /// The Run value Store.Autostart reads, read here with Store's constants alone, so the
+        /// window can start without Galvaria.exe.
+        /// </summary>
+        public static bool AutostartOn
+        {
+            get
+            {
+                using (var k = Registry.CurrentUser.OpenSubKey(Store.RunKey))
+                    return k?.GetValue(Store.RunName) is string;
+            }
+        }
+        /// <summary>The desk app's build beside the setup; without it Store can't be loaded either.</summary>
+        public static bool HasPayload { get { return File.Exists(Path.Combine(Path.GetDirectoryName(SetupPath), "Galvaria.exe")); } }
         /// <summary>"C:" for an install under C:\.</summary>
         public static string DiskName { get { return Path.GetPathRoot(InstallDir).TrimEnd('\\'); } }
 
@@ -77,16 +90,18 @@ namespace Galvaria.Setup
 
         public static void Install(InstallOptions options, IProgress<Progress> progress)
         {
+            // Checked before the work, whose first call would load Store from the missing payload.
+            if (!HasPayload) throw new SetupException(Failure.NoPayload);
             Run(() =>
             {
                 string from = Path.GetDirectoryName(SetupPath);
-                if (!File.Exists(Path.Combine(from, "Galvaria.exe"))) throw new SetupException(Failure.NoPayload);
-
                 Close(progress, 0);
 
                 // Run again from the installed copy, the files are already where they belong.
                 bool inPlace = string.Equals(from, InstallDir, StringComparison.OrdinalIgnoreCase);
-                var files = Directory.GetFiles(from, "*", SearchOption.AllDirectories);
+                // The build puts the payload flat beside the setup; a folder such as Downloads or a
+                // drive root holds other folders that are not the app's.
+                var files = Directory.GetFiles(from, "*", SearchOption.TopDirectoryOnly);
                 for (int i = 0; i < files.Length; i++)
                 {
                     string to = Path.Combine(InstallDir, files[i].Substring(from.TrimEnd('\\').Length + 1));

@@ -1,15 +1,17 @@
 /*
  * The setup's start. "/uninstall" opens the window in removal mode, which is how the uninstall
  * entry runs the installed copy. The language is the desk app's saved one, which Store.Load falls
- * back to the UI culture for. "/shot <png> <state> [progress]" paints one state into a file for
- * render.ps1 and ends. After a removal the running uninstaller still sits in the install folder,
- * so a detached PowerShell waits for this process to end and then removes the folder.
+ * back to the UI culture for; without the desk app beside the setup, the UI culture's.
+ * "/shot <png> <state> [progress]" paints one state into a file for render.ps1 and ends. After a
+ * removal the running uninstaller still sits in the install folder, so a detached PowerShell
+ * waits for this process to end and then removes the folder.
  */
 using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Windows;
 
 namespace Galvaria.Setup
@@ -19,11 +21,13 @@ namespace Galvaria.Setup
         [STAThread]
         static void Main(string[] args)
         {
-            Store.Load();
             bool uninstall = args.Contains("/uninstall", StringComparer.OrdinalIgnoreCase);
 
             var app = new Application();
-            var window = new SetupWindow(uninstall, Store.Current.Lang);
+            // Without the payload the window still opens, in the UI culture's language (Texts falls
+            // back to Russian), and Install tells to unpack the whole archive.
+            var window = new SetupWindow(uninstall,
+                Installer.HasPayload ? SavedLang() : CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
 
             int shot = Array.IndexOf(args, "/shot");
             if (shot >= 0 && args.Length > shot + 2)
@@ -48,6 +52,17 @@ namespace Galvaria.Setup
                     WorkingDirectory = Path.GetTempPath(),
                 });
             }
+        }
+
+        /// <summary>
+        /// Store lives in Galvaria.exe, and .NET fails a whole method that names a type it can't
+        /// load, so only this method names it, and only with the payload present.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static string SavedLang()
+        {
+            Store.Load();
+            return Store.Current.Lang;
         }
     }
 }

@@ -59,6 +59,7 @@ namespace GalvariaServer
         {
             public string Id, VenueId, Title, Description, Category, Photo, Days, WindowFrom, WindowTo, PublishAt, LastError = "";
             public long PriceOriginal, Price, Quantity; public bool Active; public DateTime? StartsOn, PublishedOn;
+            public DateTimeOffset Saved;  // created, edited or switched on; a day's publish time before it is missed
         }
         class Upload { public string Url, VenueId, Mime; public byte[] Bytes; }
         class Event { public long Seq; public string VenueId, Type, Action, Code; }
@@ -107,7 +108,8 @@ namespace GalvariaServer
         static string Iso(DateTimeOffset t) => t.ToOffset(Tz).ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
         static DateTimeOffset At(DateTime day, string hm) => new DateTimeOffset(day.Date + TimeSpan.ParseExact(hm, "hh\\:mm", CultureInfo.InvariantCulture), Tz);
         static int Weekday(DateTime day) => ((int)day.DayOfWeek + 6) % 7;  // Monday first
-        static long Pct(long full, long price) => full > 0 ? (full - price) * 100 / full : 0;
+        /// Rounded as the offer form shows it, so a discount it shows in green is one the server takes.
+        static long Pct(long full, long price) => full > 0 ? (long)Math.Round((1.0 - (double)price / full) * 100) : 0;
         static TaskCompletionSource<bool> NewWake() => new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         string NewId() => (++lastId).ToString(CultureInfo.InvariantCulture);
 
@@ -338,7 +340,7 @@ namespace GalvariaServer
             if (Is("GET", "business/schedules/([^/]+)")) return ScheduleJson(FindSchedule(v, arg[0]));
             if (Is("POST", "business/schedules"))
             {
-                var s = new Schedule { Id = NewId(), VenueId = v };
+                var s = new Schedule { Id = NewId(), VenueId = v, Saved = Now };
                 Fill(s, b, schedules.Count(x => x.VenueId == v));
                 schedules.Add(s);
                 Tick();
@@ -348,13 +350,14 @@ namespace GalvariaServer
             {
                 var s = FindSchedule(v, arg[0]);
                 Fill(s, b, -1);
+                s.Saved = Now;
                 Tick();
                 return ScheduleJson(s);
             }
             if (Is("PATCH", "business/schedules/([^/]+)"))
             {
                 var s = FindSchedule(v, arg[0]);
-                if (b.TryGetValue("active", out var a) && a is bool on) s.Active = on;
+                if (b.TryGetValue("active", out var a) && a is bool on) { if (on && !s.Active) s.Saved = Now; s.Active = on; }
                 Tick();
                 return ScheduleJson(s);
             }
@@ -429,8 +432,12 @@ namespace GalvariaServer
                 var fresh = random.Next(1000, 10000).ToString(CultureInfo.InvariantCulture);
                 if (!orders.Any(o => o.Code == fresh)) code = fresh;
             }
+            // A bag is collected in the offer's window; an item within HoldHours of its booking,
+            // but not past the offer's end.
+            DateTimeOffset from = offer.From, to = offer.To;
+            if (offer.Kind == "item") { from = Now; if (from.AddHours(HoldHours) < to) to = from.AddHours(HoldHours); }
             var order = new Order { Id = NewId(), VenueId = offer.VenueId, OfferId = offer.Id, Code = code, Title = offer.Title, Name = name,
-                Phone = phone, Quantity = qty, Unit = offer.Price, From = offer.From, To = offer.To, Created = Now, Web = web };
+                Phone = phone, Quantity = qty, Unit = offer.Price, From = from, To = to, Created = Now, Web = web };
             orders.Add(order);
             offer.Left -= qty;
             if (offer.Left == 0) offer.Status = "sold_out";
@@ -560,7 +567,8 @@ namespace GalvariaServer
             s.Days = days; s.WindowFrom = from; s.WindowTo = to; s.PublishAt = publish;
             s.PriceOriginal = full; s.Price = price; s.Quantity = Num(b, "quantity");
             s.Active = !b.TryGetValue("active", out var a) || !(a is bool on) || on;
-            s.StartsOn = starts;
+            // The client sends starts_on only when it creates a schedule; an edit keeps it.
+            if (starts != null) s.StartsOn = starts;
         }
 
         object ScheduleJson(Schedule s) => Map("id", s.Id, "title", s.Title, "description", s.Description, "category", s.Category,
@@ -596,7 +604,9 @@ namespace GalvariaServer
             }
             foreach (var s in schedules.Where(s => s.Active && s.PublishedOn != today && !(s.StartsOn > today) && s.Days[Weekday(today)] == '1'))
             {
-                if (venues.First(v => v.Id == s.VenueId).DoneOn == today || now < At(today, s.PublishAt) || now >= At(today, s.WindowTo)) continue;
+                // As NextAt reads it: saved after today's publish time, it starts on its next day.
+                if (venues.First(v => v.Id == s.VenueId).DoneOn == today || now < At(today, s.PublishAt) || now >= At(today, s.WindowTo)
+                    || s.Saved >= At(today, s.PublishAt)) continue;
                 offers.Add(new Offer { Id = NewId(), VenueId = s.VenueId, Title = s.Title, Description = s.Description, Category = s.Category,
                     Photo = s.Photo, PriceOriginal = s.PriceOriginal, Price = s.Price, Total = s.Quantity, Left = s.Quantity,
                     From = At(today, s.WindowFrom), To = At(today, s.WindowTo), Created = now, Scheduled = true,

@@ -73,6 +73,37 @@ namespace Galvaria.Tests
                 Assert.Equal(order.Code, announced?.Code);
             }
             finally { Hub.NewOrder -= on; }
+            // Stopped, the hub tells its listeners that the count of unseen bookings is gone.
+            var cleared = false;
+            Action changed = () => cleared = Hub.Fresh.Count == 0;
+            Hub.OrdersChanged += changed;
+            try { Hub.Stop(); Assert.True(cleared); }
+            finally { Hub.OrdersChanged -= changed; }
+        }
+
+        [Fact]
+        public async Task A_reload_asked_during_a_pass_returns_with_the_list_of_that_pass()
+        {
+            // As the late toast asks: the hub's own reload is in flight when the lateness arrives.
+            Hub.SetUser(await Cashier());
+            var code = (await Waiting()).First().Code;
+            await Api.Post("/api/stub/late", Body("code", code, "minutes", 15));
+            var first = Hub.Reload();
+            await Hub.Reload();
+            Assert.True(Hub.Waiting.First(v => v.Code == code).Late);
+            await first;
+        }
+
+        [Fact]
+        public async Task An_item_booking_is_held_for_the_hold_hours()
+        {
+            var venue = (await Owner()).Venue.Id;
+            var item = J.Arr(await Api.Get("/api/business/offers?status=current")).Select(Offer.From).First(o => o.Kind == "item");
+            var order = Order.From(await Api.Post("/api/stub/reserve", Body("venue_id", venue, "offer_id", item.Id, "quantity", 1,
+                "customer_name", "Нодира", "customer_phone", "+998911234567", "channel", "app")));
+            var hold = J.Num(J.Obj(await Api.Get("/api/meta")), "item_hold_hours");
+            Assert.Equal(TimeSpan.FromHours(hold), order.PickupTo - order.PickupFrom);
+            Assert.True(Math.Abs((order.PickupFrom - DateTime.UtcNow).TotalMinutes) < 1);
         }
 
         [Fact]
@@ -163,7 +194,8 @@ namespace Galvaria.Tests
                 (OfferBody("bag", 60000, 30000, 1, 3, 0), "quantity_required"),
             })
                 Assert.Equal(code, await Fails(() => Api.Post("/api/business/offers", body)));
-            var offer = Offer.From(await Api.Post("/api/business/offers", OfferBody("bag", 60000, 30000, 1, 3, 5)));
+            // 29.8% off reads "30%" on the form, which rounds, and so passes as a bag.
+            var offer = Offer.From(await Api.Post("/api/business/offers", OfferBody("bag", 60000, 42100, 1, 3, 5)));
             Assert.Equal("active", offer.Status);
             var edit = OfferBody("bag", 60000, 25000, 1, 3, 0);
             edit.Remove("quantity"); edit.Remove("kind");
@@ -216,6 +248,24 @@ namespace Galvaria.Tests
             Assert.Equal("", off.NextAt);
             await Api.Delete("/api/business/schedules/" + s.Id);
             Assert.Equal("not_found", await Fails(() => Api.Get("/api/business/schedules/" + s.Id)));
+        }
+
+        [Fact]
+        public async Task A_schedule_saved_after_its_publish_time_or_from_starts_on_begins_its_next_day()
+        {
+            await Owner();
+            var tomorrow = Fmt.NowLocal.AddDays(1).ToString("yyyy-MM-dd");
+            Dictionary<string, object> Plan(string to, string publish) => Body("title", "Каждый день", "price_original", 60000, "price", 30000,
+                "quantity", 5, "days", "1111111", "window_from", "00:00", "window_to", to, "publish_at", publish, "active", true);
+            var late = Schedule.From(await Api.Post("/api/business/schedules", Plan("23:59", "00:00")));
+            Assert.StartsWith(tomorrow, late.NextAt);
+            Assert.DoesNotContain(J.Arr(await Api.Get("/api/business/offers?status=current")).Select(Offer.From), o => o.Title == "Каждый день");
+            // The repeat switch sends starts_on; an edit sends none and keeps it.
+            var repeat = Plan("23:59", "23:58");
+            repeat["starts_on"] = tomorrow;
+            var s = Schedule.From(await Api.Post("/api/business/schedules", repeat));
+            repeat.Remove("starts_on");
+            Assert.StartsWith(tomorrow, Schedule.From(await Api.Put("/api/business/schedules/" + s.Id, repeat)).NextAt);
         }
 
         [Fact]
