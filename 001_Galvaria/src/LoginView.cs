@@ -1,9 +1,9 @@
 /*
  * The sign-in screen, built in code inside AuthScene like ConnectView: a phone field, a password
- * field whose PasswordBox has a plain TextBox twin for the show/hide button, the remember switch
- * and the submit button. A successful sign-in keeps the token in Api (and in Store when Remember
- * is on) and hands the user to MainWindow.Instance.SignedIn. A session that expired arrives here
- * with its notice already shown.
+ * field whose PasswordBox has a plain TextBox twin for the show/hide button, the remember switch,
+ * the forgotten-password note and the submit button. A successful sign-in keeps the token in Api
+ * (and in Store when Remember is on) and hands the user to MainWindow.Instance.SignedIn. A session
+ * that expired arrives here with its notice already shown.
  */
 using System;
 using System.Collections.Generic;
@@ -64,6 +64,15 @@ namespace Galvaria
             // Saved with the token on the next sign-in.
             remember.Click += (s, e) => Store.Current.Remember = remember.IsChecked == true;
             col.Children.Add(remember);
+
+            // A forgotten password is reset by someone else; the link only says by whom.
+            var forgotNote = AuthScene.Note(new TextBlock { Text = L.T("lg.forgotNote") }, false);
+            forgotNote.Visibility = Visibility.Collapsed;
+            var forgot = Ui.Button(L.T("lg.forgot"), "BtnGhost", null, () => forgotNote.Visibility = Visibility.Visible);
+            forgot.HorizontalAlignment = HorizontalAlignment.Left;
+            forgot.Margin = new Thickness(0, 12, 0, 0);
+            col.Children.Add(forgot);
+            col.Children.Add(forgotNote);
 
             errorBox = AuthScene.Note(error, true);
             errorBox.Visibility = Visibility.Collapsed;

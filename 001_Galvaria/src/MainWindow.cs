@@ -4,7 +4,8 @@
  * screen or the shell. Boot decides which, from the saved server and token. The window also
  * carries what belongs to the app as a whole: the F11 fullscreen mode and the saved placement,
  * the tray icon that closing hides to, the messages a second launch or the setup posts, and the
- * hub's announcements on the taskbar (flash and badge) and as toasts.
+ * hub's announcements on the taskbar (flash and badge), as toasts and, while the window is not
+ * the active one, as balloons by the clock.
  */
 using System;
 using System.ComponentModel;
@@ -75,14 +76,18 @@ namespace Galvaria
             Hub.NewOrder += v =>
             {
                 Toasts.Ok(L.F("pickup.newOrder", v.Code));
-                if (!IsActive) Native.Flash(Handle);
+                if (IsActive) return;
+                Native.Flash(Handle);
+                tray.ShowBalloonTip(5000, "Galvaria", L.F("pickup.newOrder", v.Code), Forms.ToolTipIcon.Info);
             };
             // The event comes before the list holds the lateness, so the list is reloaded first.
             Hub.Late += async code =>
             {
                 await Hub.Reload();
                 var v = Hub.Waiting.FirstOrDefault(x => x.Code == code);
-                if (v != null && v.Late) Toasts.Ok(code + " · " + L.F("pickup.lateChip", v.LateMin, Fmt.Hm(v.LateUntil)));
+                if (v == null || !v.Late) return;
+                Toasts.Ok(L.F("pickup.lateToast", code));
+                if (!IsActive) tray.ShowBalloonTip(5000, L.F("pickup.lateToast", code), L.T("pickup.lateBalloon"), Forms.ToolTipIcon.Info);
             };
             // Printing may run on any thread; toasts live on this one.
             LabelPrinter.Failed += text => Dispatcher.BeginInvoke(new Action(() => Toasts.Error(text)));

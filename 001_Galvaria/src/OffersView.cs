@@ -156,7 +156,8 @@ namespace Galvaria
         /// <summary>
         /// Photo, title, price beside the crossed-out original, then the facts: what is left and
         /// sold, a bag's pickup window, a promo's percent, an event's hours and a chip for an offer
-        /// that a schedule published. Only current offers get the actions on the right.
+        /// that a schedule published. Only current offers get the actions on the right; past ones
+        /// get a chip with their status.
         /// </summary>
         FrameworkElement OfferRow(Offer o, bool actions)
         {
@@ -187,6 +188,13 @@ namespace Galvaria
             if (o.IsBag) Add(Fmt.Window(o.PickupFrom, o.PickupTo));
             if (o.IsPromo) Add(L.F("form.discount", o.Percent));
             if (o.Kind == "event") Add(o.HoursFrom + "–" + o.HoursTo);
+            // A past offer says why it ended.
+            if (!actions)
+            {
+                var status = Ui.Chip(L.T("offerStatus." + o.Status));
+                status.Margin = new Thickness(0, 0, 12, 2);
+                facts.Children.Add(status);
+            }
             if (o.Scheduled) facts.Children.Add(Ui.Chip(L.T("offers.scheduled"), "accent"));
             info.Children.Add(facts);
             Grid.SetColumn(info, 1);

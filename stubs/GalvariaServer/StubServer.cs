@@ -251,7 +251,7 @@ namespace GalvariaServer
                 if (o.Status != "reserved") throw new Fail(409, "already_handled");
                 o.Status = "cancelled"; o.HandledBy = me.Id; o.HandledAt = Now;
                 var offer = offers.FirstOrDefault(x => x.Id == o.OfferId);
-                if (offer != null && (offer.Status == "active" || offer.Status == "sold_out")) { offer.Left += o.Quantity; offer.Status = "active"; }
+                if (offer != null && (offer.Status == "active" || offer.Status == "soldout")) { offer.Left += o.Quantity; offer.Status = "active"; }
                 Emit(v, "orders", "cancelled", o.Code);
                 return OrderJson(o);
             }
@@ -299,7 +299,7 @@ namespace GalvariaServer
                 var ids = new HashSet<string>(((b.TryGetValue("ids", out var x) ? x : null) as System.Collections.IEnumerable ?? new object[0])
                     .Cast<object>().Select(x => Convert.ToString(x, CultureInfo.InvariantCulture)));
                 var back = offers.Where(o => o.VenueId == v && ids.Contains(o.Id) && o.Status == "closed" && venue.DoneIds.Contains(o.Id)).ToList();
-                foreach (var o in back) { o.Status = o.Left > 0 ? "active" : "sold_out"; venue.DoneIds.Remove(o.Id); }
+                foreach (var o in back) { o.Status = o.Left > 0 ? "active" : "soldout"; venue.DoneIds.Remove(o.Id); }
                 venue.DoneOn = null;
                 Tick();
                 Emit(v, "offers", "reopened", "");
@@ -440,7 +440,7 @@ namespace GalvariaServer
                 Phone = phone, Quantity = qty, Unit = offer.Price, From = from, To = to, Created = Now, Web = web };
             orders.Add(order);
             offer.Left -= qty;
-            if (offer.Left == 0) offer.Status = "sold_out";
+            if (offer.Left == 0) offer.Status = "soldout";
             return order;
         }
 
@@ -509,7 +509,7 @@ namespace GalvariaServer
             o.PriceOriginal = full; o.Price = price; o.From = from.Value; o.To = to.Value;
             o.Total = create ? qty : o.Total + qty - o.Left;
             o.Left = qty;
-            o.Status = qty > 0 ? "active" : "sold_out";
+            o.Status = qty > 0 ? "active" : "soldout";
         }
 
         // ---- uploads ----
@@ -599,8 +599,8 @@ namespace GalvariaServer
             var today = now.Date;
             foreach (var o in offers.Where(o => o.Status == "active" && o.To <= now).ToList())
             {
-                o.Status = "expired";
-                Emit(o.VenueId, "offers", "expired", "");
+                o.Status = "over";
+                Emit(o.VenueId, "offers", "over", "");
             }
             foreach (var s in schedules.Where(s => s.Active && s.PublishedOn != today && !(s.StartsOn > today) && s.Days[Weekday(today)] == '1'))
             {
@@ -610,7 +610,7 @@ namespace GalvariaServer
                 offers.Add(new Offer { Id = NewId(), VenueId = s.VenueId, Title = s.Title, Description = s.Description, Category = s.Category,
                     Photo = s.Photo, PriceOriginal = s.PriceOriginal, Price = s.Price, Total = s.Quantity, Left = s.Quantity,
                     From = At(today, s.WindowFrom), To = At(today, s.WindowTo), Created = now, Scheduled = true,
-                    Status = s.Quantity > 0 ? "active" : "sold_out" });
+                    Status = s.Quantity > 0 ? "active" : "soldout" });
                 s.PublishedOn = today;
                 Emit(s.VenueId, "offers", "created", "");
             }
@@ -666,7 +666,7 @@ namespace GalvariaServer
 
             Offer Put(Venue v, string title, string kind, long full, long price, DateTimeOffset from, DateTimeOffset to, long qty, string status)
             {
-                var o = new Offer { Id = NewId(), VenueId = v.Id, Title = title, Kind = kind, Category = kind == "item" ? "cakes" : "bakery",
+                var o = new Offer { Id = NewId(), VenueId = v.Id, Title = title, Kind = kind, Category = "pastry",
                     PriceOriginal = full, Price = price, From = from, To = to, Total = qty, Left = qty, Status = status, Created = now.AddMinutes(-offers.Count - 1) };
                 offers.Add(o);
                 return o;
@@ -674,8 +674,8 @@ namespace GalvariaServer
             var bag = Put(bakery, "Пакет выпечки на вечер", "bag", 60000, 30000, now.AddMinutes(-30), now.AddHours(3), 8, "active");
             var cake = Put(bakery, "Торт «Медовик»", "item", 150000, 120000, new DateTimeOffset(today, Tz), new DateTimeOffset(today.AddDays(7).AddMinutes(23 * 60 + 59), Tz), 4, "active");
             Put(bakery, "Утренние круассаны", "bag", 40000, 20000, now.AddHours(-26), now.AddHours(-23), 6, "closed");
-            Put(bakery, "Пакет хлеба", "bag", 30000, 15000, now.AddHours(-1), now.AddHours(2), 3, "sold_out").Left = 0;
-            Put(bakery, "Вчерашний пакет сладостей", "bag", 50000, 25000, now.AddHours(-28), now.AddHours(-25), 5, "expired");
+            Put(bakery, "Пакет хлеба", "bag", 30000, 15000, now.AddHours(-1), now.AddHours(2), 3, "soldout").Left = 0;
+            Put(bakery, "Вчерашний пакет сладостей", "bag", 50000, 25000, now.AddHours(-28), now.AddHours(-25), 5, "over");
             Put(shop, "Набор фруктов", "bag", 45000, 22000, now.AddHours(1), now.AddHours(4), 5, "active");
 
             Book(bag, 2, "Дилноза", "+998901112233", false);
@@ -685,7 +685,7 @@ namespace GalvariaServer
             done.Status = "picked_up"; done.HandledBy = cashier.Id; done.HandledAt = now.AddMinutes(-5);
             threads[orders[0].Code] = new List<Dictionary<string, object>> { Map("from", "customer", "text", "Здравствуйте, приду к семи", "at", Iso(now.AddMinutes(-20)), "blocked", false) };
 
-            schedules.Add(new Schedule { Id = NewId(), VenueId = bakery.Id, Title = "Вечерний пакет", Description = "Выпечка дня", Category = "bakery",
+            schedules.Add(new Schedule { Id = NewId(), VenueId = bakery.Id, Title = "Вечерний пакет", Description = "Выпечка дня", Category = "pastry",
                 Photo = "", Days = "1111100", WindowFrom = "19:00", WindowTo = "21:00", PublishAt = "18:00", PriceOriginal = 60000, Price = 30000,
                 Quantity = 5, Active = true });
         }

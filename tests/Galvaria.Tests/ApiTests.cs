@@ -205,7 +205,10 @@ namespace Galvaria.Tests
             Assert.Equal(2, edited.QuantityLeft);
             Assert.Equal("closed", Offer.From(await Api.Post("/api/business/offers/" + offer.Id + "/close")).Status);
             Assert.Equal("offer_closed", await Fails(() => Api.Patch("/api/business/offers/" + offer.Id, edit)));
-            Assert.Contains(J.Arr(await Api.Get("/api/business/offers?status=past")).Select(Offer.From), o => o.Id == offer.Id);
+            var past = J.Arr(await Api.Get("/api/business/offers?status=past")).Select(Offer.From).ToList();
+            Assert.Contains(past, o => o.Id == offer.Id);
+            // A past row's chip names its status from the catalogue.
+            Assert.All(past, o => Assert.True(L.Has("offerStatus." + o.Status), o.Status));
         }
 
         [Fact]
