@@ -84,6 +84,7 @@ namespace Galvaria
             Fresh.Clear();
             Loaded = false;
             Error = null;
+            reloadAgain = false;
             SetOnline(true);
             // The badge and the tray text drop the old session's count.
             OrdersChanged?.Invoke();
@@ -103,7 +104,8 @@ namespace Galvaria
         /// Only one pass runs at a time. A call during a pass sets reloadAgain and waits for that
         /// pass, so a burst of calls leads to at most one extra fetch after the current pass, and
         /// each caller resumes once a fetch made after its call is in. If cts changed during the
-        /// await, the results belong to an old session and are dropped.
+        /// await, the results belong to an old session and are dropped, and a call made by the new
+        /// session still gets its own fetch.
         /// </summary>
         public static async Task Reload()
         {
@@ -118,14 +120,15 @@ namespace Galvaria
                 do
                 {
                     reloadAgain = false;
+                    session = cts;
                     List<Visit> groups;
                     try
                     {
                         var list = J.Arr(await Api.Get("/api/business/orders?status=reserved", RepeatSec));
                         groups = Visit.Group(list.Select(o => Order.From(o)));
                     }
-                    catch (Exception e) { if (session != cts) return; Error = e; if (!Loaded) OrdersChanged?.Invoke(); return; }
-                    if (session != cts) return;
+                    catch (Exception e) { if (session != cts) continue; Error = e; if (!Loaded) OrdersChanged?.Invoke(); return; }
+                    if (session != cts) continue;
                     Error = null;
                     var codes = new HashSet<string>(groups.Select(v => v.Code));
                     // Example: known is {A, B} and the server returns A and C, so C is added and

@@ -138,9 +138,10 @@ namespace Galvaria
         private int suggestNo;
         /// <summary>
         /// busy blocks a second Save while one is running, uploading blocks Save during a photo
-        /// upload, and started makes Start run only once unless a retry resets it.
+        /// upload, started makes Start run only once unless a retry resets it, and posted keeps a
+        /// retry after a failed repeat schedule from publishing the one-off offer again.
         /// </summary>
-        private bool busy, uploading, started;
+        private bool busy, uploading, started, posted;
 
         private bool IsItem => kind == "item";
         /// <summary>
@@ -1112,7 +1113,8 @@ namespace Galvaria
                 {
                     body["quantity"] = qty;
                     body["kind"] = kind;
-                    await Api.Post("/api/business/offers", body);
+                    if (!posted) await Api.Post("/api/business/offers", body);
+                    posted = true;
                     if (plan)
                     {
                         // The repeat schedule starts the day after the one-off offer's own day:

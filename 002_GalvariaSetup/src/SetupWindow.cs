@@ -176,8 +176,8 @@ namespace Galvaria.Setup
             };
 
             KeyDown += OnKey;
-            // This covers Alt+F4 and every Close call here, not only the title-bar button.
-            Closing += (_, e) => e.Cancel = view == View.Working;
+            // This covers Alt+F4 and every Close call here but a screenshot's, not only the title-bar button.
+            Closing += (_, e) => e.Cancel = view == View.Working && !shotMode;
 
             // The first view appears without animation.
             Go(view, animate: false);
@@ -944,7 +944,7 @@ namespace Galvaria.Setup
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(flat));
             // Creates the parent folder first, so a new output directory does not fail the write.
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
             using (var stream = File.Create(path)) encoder.Save(stream);
 
             Close();
