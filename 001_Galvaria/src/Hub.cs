@@ -114,7 +114,7 @@ namespace Galvaria
             reloading = true;
             var done = new TaskCompletionSource<bool>();
             pass = done.Task;
-            var session = cts;
+            CancellationTokenSource session;
             try
             {
                 do
