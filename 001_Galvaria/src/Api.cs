@@ -42,7 +42,7 @@ namespace Galvaria
         {
             var c = new HttpClient(new HttpClientHandler { UseProxy = proxy, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate });
             c.Timeout = Timeout.InfiniteTimeSpan;  // keep-alive; cancellation per request
-            c.DefaultRequestHeaders.UserAgent.ParseAdd("Galvaria-Windows/1.4.0");
+            c.DefaultRequestHeaders.UserAgent.ParseAdd("Galvaria-Windows/" + Store.Version);
             c.DefaultRequestHeaders.Accept.ParseAdd("application/json");
             return c;
         }

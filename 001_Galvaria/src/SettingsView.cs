@@ -389,7 +389,7 @@ namespace Galvaria
             Grid.SetColumn(form.go, 1);
             row.Children.Add(form.go);
 
-            var hint = Ui.Text(L.T("s.serverHint") + " " + L.F("s.version", "1.4.0") + ".", "Sub");
+            var hint = Ui.Text(L.T("s.serverHint") + " " + L.F("s.version", Store.Version) + ".", "Sub");
             hint.Margin = new Thickness(0, 8, 0, 12);
             return Section(L.T("s.server"), null, row, form.error, hint);
         }
