@@ -284,14 +284,13 @@ namespace Galvaria
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
             foreach (string code in new[] { "ru", "uz" })
             {
-                string l = code;
                 var chip = new RadioButton { Style = Ui.Style("LgLang"), Content = code.ToUpperInvariant(),
                     GroupName = "lg-lang", IsChecked = L.Lang == code,
                     Margin = new Thickness(code == "ru" ? 0 : 2, 0, 0, 0), Tag = "lang-" + code };
                 System.Windows.Automation.AutomationProperties.SetName(chip, code == "ru" ? "Русский" : "Oʻzbekcha");
                 // The chip only reports the choice, and MainWindow.Instance.SetLang carries out
                 // the switch.
-                chip.Click += (s, e) => MainWindow.Instance.SetLang(l);
+                chip.Click += (s, e) => MainWindow.Instance.SetLang(code);
                 panel.Children.Add(chip);
             }
             return new Border { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,

@@ -404,7 +404,7 @@ namespace Galvaria
                 VerticalAlignment = VerticalAlignment.Top
             };
             TextElement.SetForeground(ic, error
-                ? (Brush)new SolidColorBrush(Color.FromRgb(255, 180, 171)) // Danger → #FFB4AB
+                ? new SolidColorBrush(Color.FromRgb(255, 180, 171))        // Danger → #FFB4AB
                 : new SolidColorBrush(Color.FromRgb(143, 227, 203)));      // Accent → #8FE3CB
             row.Children.Add(ic);
             row.Children.Add(new TextBlock

@@ -174,8 +174,7 @@ namespace Galvaria
                 try
                 {
                     var started = DateTime.UtcNow;
-                    var pace = await Api.Get(seq < 0 ? "/api/events/poll" : "/api/events/poll?since=" + seq, 40);
-                    var dict = J.Obj(pace);
+                    var dict = J.Obj(await Api.Get(seq < 0 ? "/api/events/poll" : "/api/events/poll?since=" + seq, 40));
                     if (ct.IsCancellationRequested) break;
                     var instant = (DateTime.UtcNow - started).TotalSeconds < 1;
                     var recovered = !Online;

@@ -550,7 +550,6 @@ namespace Galvaria
                                 "clothes", "beauty", "electronics", "home", "kids", "other" };
             foreach (var c in cats1)
             {
-                var c0 = c;
                 var rb = new RadioButton
                 {
                     Content = L.T("cats." + c),
@@ -561,7 +560,7 @@ namespace Galvaria
                 };
                 // A category change queues a new suggestion, because the suggest request includes
                 // the category.
-                rb.Checked += (s, e) => { category = c0; QueueSuggest(); };
+                rb.Checked += (s, e) => { category = c; QueueSuggest(); };
                 cats.Children.Add(rb);
             }
             stack.Children.Add(Field(L.T("form.category"), new Border { Style = Ui.Style("SegTrack"), Child = cats, HorizontalAlignment = HorizontalAlignment.Left }));
@@ -724,7 +723,7 @@ namespace Galvaria
             // Without the year, the next date counting from today is the one meant.
             if (raw.Count(c => c == '.') == 1 && date.Date < Fmt.NowLocal.Date) date = date.AddYears(1);
             // Today is allowed; any past date returns null, which Save reports as an invalid date.
-            return date.Date < Fmt.NowLocal.Date ? (DateTime?)null : date.Date;
+            return date.Date < Fmt.NowLocal.Date ? null : date.Date;
         }
 
         void RenderDays()
@@ -1025,7 +1024,7 @@ namespace Galvaria
             Set(scheduleError, null, null);
             // A schedule is involved in schedule mode, or for a new bag with the repeat switch on.
             bool plan = sched || (id == null && !IsItem && repeat.IsChecked == true);
-            string publishAt = null, wdays = null;
+            string publishAt = null;
             if (plan)
             {
                 publishAt = ParseTime(publish.Text);

@@ -525,7 +525,7 @@ namespace Galvaria
             message.Visibility = found != null ? Visibility.Collapsed : Visibility.Visible;
             // The detail panel is rebuilt on every Render, so the give button's enabled state and
             // the narrow layout always match the current fields.
-            stage.Content = found != null ? (FrameworkElement)Found(found) : keys;
+            stage.Content = found != null ? Found(found) : keys;
         }
 
         FrameworkElement Found(Visit v)
@@ -559,9 +559,8 @@ namespace Galvaria
                 if (v.Orders.Count > 1)
                 {
                     // Cancel just this booking, without dragging the rest of the code along.
-                    var order = o;
                     var x = Ui.IconButton("X", L.T("pickup.cancelOrder") + ": " + o.OfferTitle,
-                                          () => Cancel(v, order), "BtnIcon");
+                                          () => Cancel(v, o), "BtnIcon");
                     x.Height = 28; x.Width = 28;
                     x.Margin = new Thickness(4, -4, -6, 0);
                     x.VerticalAlignment = VerticalAlignment.Top;
@@ -678,7 +677,7 @@ namespace Galvaria
             if (!Hub.Loaded)
                 listHost.Content = Hub.Error != null
                     ? Ui.LoadError(Hub.Error, () => Hub.Reload())
-                    : (FrameworkElement)Ui.Loading();
+                    : Ui.Loading();
             else if (waiting.Count == 0)
                 listHost.Content = new Border { Style = Ui.Style("Card"), Child = Ui.Empty(
                     "Inbox", L.T("pickup.waitingEmpty"), L.T("pickup.waitingEmptySub"), null),

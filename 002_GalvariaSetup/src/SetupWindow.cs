@@ -432,7 +432,7 @@ namespace Galvaria.Setup
                 Show(StatusPanel);
                 // The whole vessel rises as one body of water, then its surface lapses - the same
                 // signature the window opened with. The label and its hint arrive last.
-                Reveal(90, MarkHost, (Percent.Visibility == Visibility.Visible ? (FrameworkElement)Percent : StatusTitle), StatusText);
+                Reveal(90, MarkHost, (Percent.Visibility == Visibility.Visible ? Percent : StatusTitle), StatusText);
             }
             else
             {
@@ -529,7 +529,7 @@ namespace Galvaria.Setup
         /// Returns a direct ScaleTransform or the first one inside a group; otherwise it returns a
         /// fresh one, which Reveal then places in its group.
         /// </summary>
-        private static ScaleTransform FindScale(System.Windows.UIElement element)
+        private static ScaleTransform FindScale(UIElement element)
         {
             var transform = element.RenderTransform;
             var scale = transform as ScaleTransform;
