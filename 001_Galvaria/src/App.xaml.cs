@@ -439,11 +439,11 @@ namespace Galvaria
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(75.5, 0, 64, 0),
                 IsHitTestVisible = false, TextTrimming = TextTrimming.CharacterEllipsis };
             Children.Add(hint);
-            foreach (Control i in inputs)
+            foreach (Control input in inputs)
             {
-                i.Margin = new Thickness(1.5);                    // inside the border
-                System.Windows.Automation.AutomationProperties.SetName(i, placeholder);
-                Children.Add(i);
+                input.Margin = new Thickness(1.5);                    // inside the border
+                System.Windows.Automation.AutomationProperties.SetName(input, placeholder);
+                Children.Add(input);
             }
             // Focus entering or leaving any child repaints the field with animation.
             IsKeyboardFocusWithinChanged += (s, e) => Paint(true);

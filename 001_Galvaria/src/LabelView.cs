@@ -55,7 +55,7 @@ namespace Galvaria
             var root = new StackPanel { Width = width, Background = Brushes.White };
             // Sets the inherited font, ink and formatting on the root before any children are
             // added.
-            TextElement(root);
+            ApplyTextDefaults(root);
             var body = new StackPanel { Margin = new Thickness(2 * Mm, 1.5 * Mm, 2 * Mm, 3 * Mm) };
             root.Children.Add(body);
 
@@ -153,10 +153,10 @@ namespace Galvaria
         /// offsets at their exact fractional positions instead of snapping them to whole 96 dpi
         /// pixels.
         /// </summary>
-        static void TextElement(FrameworkElement root)
+        static void ApplyTextDefaults(FrameworkElement root)
         {
-            System.Windows.Documents.TextElement.SetFontFamily(root, Inter);
-            System.Windows.Documents.TextElement.SetForeground(root, Brushes.Black);
+            TextElement.SetFontFamily(root, Inter);
+            TextElement.SetForeground(root, Brushes.Black);
             TextOptions.SetTextFormattingMode(root, TextFormattingMode.Ideal);
             root.UseLayoutRounding = false;
         }

@@ -546,9 +546,9 @@ namespace Galvaria
             // A fresh group name per Build keeps these radio buttons from sharing a group with any
             // other RadioButton in the window.
             var catGroup = Guid.NewGuid().ToString("N");
-            var cats1 = new[] { "bread", "meals", "pastry", "groceries", "drinks",
+            var categories = new[] { "bread", "meals", "pastry", "groceries", "drinks",
                                 "clothes", "beauty", "electronics", "home", "kids", "other" };
-            foreach (var c in cats1)
+            foreach (var c in categories)
             {
                 var rb = new RadioButton
                 {
@@ -1040,25 +1040,25 @@ namespace Galvaria
             }
 
             // The times actually sent: a bag uses its pickup window, an item whole days up to the chosen date.
-            var startsOn = Iso(from);
-            var endsOnTime = Iso(to);
+            var pickupFrom = Iso(from);
+            var pickupTo = Iso(to);
             if (IsItem)
             {
                 // An edited item keeps its original start day, so saving does not move it. The
                 // offer then covers whole days, from midnight of the start day to 23:59 on the
                 // chosen end date.
                 DateTime start = itemFrom > DateTime.MinValue ? Fmt.Local(itemFrom).Date : Fmt.NowLocal.Date;
-                startsOn = start.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T00:00:00+05:00";
+                pickupFrom = start.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T00:00:00+05:00";
                 // The start fallback only matters when the date was invalid, and the error set
                 // above stops Save before sending.
-                endsOnTime = (until ?? start).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T23:59:00+05:00";
+                pickupTo = (until ?? start).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "T23:59:00+05:00";
             }
             else
             {
-                Ui.SetInvalid(from, startsOn == null);
-                Ui.SetInvalid(to, endsOnTime == null);
-                if (startsOn == null || endsOnTime == null) Set(timeError, null, L.T("form.timeFormat"));
-                else if (string.CompareOrdinal(endsOnTime, startsOn) <= 0)
+                Ui.SetInvalid(from, pickupFrom == null);
+                Ui.SetInvalid(to, pickupTo == null);
+                if (pickupFrom == null || pickupTo == null) Set(timeError, null, L.T("form.timeFormat"));
+                else if (string.CompareOrdinal(pickupTo, pickupFrom) <= 0)
                 {
                     Set(timeError, null, L.T("err.window_invalid"));
                     Ui.SetInvalid(to, true);
@@ -1081,8 +1081,8 @@ namespace Galvaria
                 ["category"] = category,
                 ["price_original"] = full,
                 ["price"] = now,
-                ["pickup_from"] = startsOn,
-                ["pickup_to"] = endsOnTime,
+                ["pickup_from"] = pickupFrom,
+                ["pickup_to"] = pickupTo,
                 ["photo_url"] = photoUrl
             };
             var label = L.T(sched ? "sched.save" : id != null ? "form.save" : "form.publish");

@@ -279,7 +279,7 @@ namespace Galvaria
         static void AddActions(Grid grid, params FrameworkElement[] items)
         {
             var p = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
-            foreach (var i in items) { i.Margin = new Thickness(6, 0, 0, 0); p.Children.Add(i); }
+            foreach (var item in items) { item.Margin = new Thickness(6, 0, 0, 0); p.Children.Add(item); }
             Grid.SetColumn(p, 2);
             grid.Children.Add(p);
         }

@@ -128,11 +128,11 @@ namespace Galvaria
                 // Example: a width of 790 turns on narrow mode, shrinks the left column from 364
                 // to 328 and re-renders, so the detail panel switches to the icon-only print
                 // button.
-                var nw = body.ActualWidth < 800;
+                var isNarrow = body.ActualWidth < 800;
                 // Leaves early when the mode has not flipped, so ordinary resizes do not rebuild
                 // the detail panel.
-                if (nw == narrow) return;
-                narrow = nw;
+                if (isNarrow == narrow) return;
+                narrow = isNarrow;
                 leftCol.Width = new GridLength(narrow ? 328 : 364);
                 Render();
             };
@@ -646,13 +646,13 @@ namespace Galvaria
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(96) });
             row.ColumnDefinitions.Add(new ColumnDefinition());
             row.Children.Add(Ui.Text(label, "Sub"));
-            var value_ = new WrapPanel();
+            var valuePanel = new WrapPanel();
             var v = Ui.Text(value, 14, FontWeights.Medium, "Ink");
             v.Margin = new Thickness(0, 0, 8, 2);
-            value_.Children.Add(v);
-            if (extra != null) value_.Children.Add(extra);
-            Grid.SetColumn(value_, 1);
-            row.Children.Add(value_);
+            valuePanel.Children.Add(v);
+            if (extra != null) valuePanel.Children.Add(extra);
+            Grid.SetColumn(valuePanel, 1);
+            row.Children.Add(valuePanel);
             return row;
         }
 

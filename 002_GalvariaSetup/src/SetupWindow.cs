@@ -648,8 +648,8 @@ namespace Galvaria.Setup
             if (view == View.Working)
             {
                 // The label is rewritten only when it actually changes.
-                string now_ = StepText(T);
-                if (StatusText.Text != now_) StatusText.Text = now_;
+                string label = StepText(T);
+                if (StatusText.Text != label) StatusText.Text = label;
             }
 
             // During Working the handler keeps running for the waves; afterwards it unsubscribes

@@ -214,13 +214,13 @@ namespace GalvariaServer
             }
             if (Is("GET", "business/orders/by-code/([^/]+)"))
             {
-                var list = Code(v, arg[0]).Where(o => o.Status == "reserved").ToList();
+                var list = OrdersByCode(v, arg[0]).Where(o => o.Status == "reserved").ToList();
                 if (list.Count == 0) throw new Fail(404, "code_not_found");
                 return Map("orders", list.Select(OrderJson).ToList());
             }
             if (Is("POST", "business/orders/by-code/([^/]+)/pickup"))
             {
-                var list = Code(v, arg[0]);
+                var list = OrdersByCode(v, arg[0]);
                 if (list.Count == 0) throw new Fail(404, "code_not_found");
                 var open = list.Where(o => o.Status == "reserved").ToList();
                 if (open.Count == 0) throw new Fail(409, "already_handled");
@@ -230,7 +230,7 @@ namespace GalvariaServer
             }
             if (Is("GET", "business/orders/by-code/([^/]+)/messages"))
             {
-                var list = Code(v, arg[0]);
+                var list = OrdersByCode(v, arg[0]);
                 if (list.Count == 0) throw new Fail(404, "code_not_found");
                 threads.TryGetValue(arg[0], out var thread);
                 return Map("messages", thread ?? new List<Dictionary<string, object>>(),
@@ -238,7 +238,7 @@ namespace GalvariaServer
             }
             if (Is("POST", "business/orders/by-code/([^/]+)/messages"))
             {
-                var list = Code(v, arg[0]);
+                var list = OrdersByCode(v, arg[0]);
                 if (Str(b, "text").Trim().Length == 0) throw new Fail(422, "validation", "text is empty");
                 if (list.Count == 0) throw new Fail(404, "code_not_found");
                 if (list.All(o => o.Status != "reserved")) throw new Fail(409, "already_handled", "the chat is closed");
@@ -399,7 +399,7 @@ namespace GalvariaServer
 
         // ---- orders and the customer's side ----
 
-        List<Order> Code(string venue, string code) => orders.Where(o => o.VenueId == venue && o.Code == code).ToList();
+        List<Order> OrdersByCode(string venue, string code) => orders.Where(o => o.VenueId == venue && o.Code == code).ToList();
 
         static Dictionary<string, object> OrderJson(Order o)
         {

@@ -29,15 +29,15 @@ namespace Galvaria.Tests
 
     public class StoreTests : IDisposable
     {
-        static string File_ => Path.Combine(Store.SettingsDir, "settings.json");
+        static string SettingsFile => Path.Combine(Store.SettingsDir, "settings.json");
 
-        static void Write(string json) { Directory.CreateDirectory(Store.SettingsDir); File.WriteAllText(File_, json); }
+        static void Write(string json) { Directory.CreateDirectory(Store.SettingsDir); File.WriteAllText(SettingsFile, json); }
 
         public void Dispose()
         {
             Write("{}");
             Store.Load();
-            File.Delete(File_);
+            File.Delete(SettingsFile);
         }
 
         [Fact]
